@@ -10,7 +10,7 @@ class Program
 {
     static void Main()
     {
-        String VersionPageURL = "https://www.googleapis.com/download/storage/v1/b/chromium-browser-snapshots/o/Win_x64%2FLAST_CHANGE?&alt=media";
+        String VersionPageURL = Environment.GetEnvironmentVariable("CHROMIUM_VERSION_URL") ?? "https://www.googleapis.com/download/storage/v1/b/chromium-browser-snapshots/o/Win_x64%2FLAST_CHANGE?&alt=media";
 
         Console.WriteLine("Chromium Downloader 0.1 (c) 2024 by Sam Sample https:///www.downloader-author.example");
 
@@ -32,7 +32,7 @@ class Program
             using (StreamReader sr2 = new StreamReader(baseDirectory + "/Version.txt"))
             {
                 // Read the Version.txt an remove (possible) LF+CR from the string
-                String OldChromiumVersion = sr2.ReadToEnd().Replace("\r\n", "");
+                String OldChromiumVersion = sr2.ReadToEnd().Replace(Environment.NewLine, "");
                 Console.WriteLine("Old version: " + OldChromiumVersion + " New version: " + NetChromiumVersion);
 
                 // When both version are difrent, update chromium
@@ -43,7 +43,7 @@ class Program
                     {
                         Console.WriteLine("Downloading new version, please patient");
                         // Get chromium and put as zip into the base folder
-                        client.DownloadFile("https://download-chromium.appspot.com/dl/Win_x64?type=snapshots", baseDirectory + "/chrome_win.zip");
+                        client.DownloadFile(Environment.GetEnvironmentVariable("CHROMIUM_DOWNLOAD_URL") ?? "https://download-chromium.appspot.com/dl/Win_x64?type=snapshots", baseDirectory + "/chrome_win.zip");
                         String startPath = baseDirectory;
                         String zipPath = startPath + ("/chrome_win.zip");
                         // Empty the existing chrome-win folder before extracting the zip
