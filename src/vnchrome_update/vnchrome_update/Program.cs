@@ -45,7 +45,7 @@ class Program
                         // Get chromium and put as zip into the base folder
                         client.DownloadFile(Environment.GetEnvironmentVariable("CHROMIUM_DOWNLOAD_URL") ?? "https://download-chromium.appspot.com/dl/Win_x64?type=snapshots", baseDirectory + "/chrome_win.zip");
                         String startPath = baseDirectory;
-                        String zipPath = startPath + ("/chrome_win.zip");
+                        String zipPath = startPath + "/chrome_win.zip";
                         // Empty the existing chrome-win folder before extracting the zip
                         if (Directory.Exists(startPath + "/chrome-win"))
                         {
